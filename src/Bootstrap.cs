@@ -18,7 +18,7 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 class Bootstrap : Form
 {
-    const string Origin = "https://downloads.example";
+    static readonly string Origin = Environment.GetEnvironmentVariable("CALCIUM_SETUP_ORIGIN") ?? "https://downloads.example";
     Label label; ProgressBar bar; Button retry; bool working;
     Bootstrap()
     {
