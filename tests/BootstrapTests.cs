@@ -71,7 +71,7 @@ public class BootstrapTests : IClassFixture<BootstrapTests.Cleanup>
             if (onShown != null) form.Shown += onShown;
             var timer = new System.Windows.Forms.Timer { Interval = 50, Enabled = true };
             timer.Tick += (s, e) => { if (!retry.Visible) return; messages.Add(label.Text); if (onFailure != null) onFailure(retry); else form.Close(); };
-            Application.Run(form); closed.Set();
+            Application.Run(form); timer.Dispose(); closed.Set();
         });
         Assert.True(closed.Wait(60000), "the window stayed open");
         return messages;
