@@ -26,12 +26,13 @@ public class BootstrapTests : IClassFixture<BootstrapTests.Cleanup>
 
     static BootstrapTests()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0); listener.Start(); string origin = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port; listener.Stop();
+        var listener = new TcpListener(IPAddress.Loopback, 0); listener.Start(); int port = ((IPEndPoint)listener.LocalEndpoint).Port; listener.Stop();
+        string origin = "http://127.0.0.1:" + port;
         var ui = new Thread(() => { foreach (var run in Ui.GetConsumingEnumerable()) run(); }) { IsBackground = true };
         ui.SetApartmentState(ApartmentState.STA); ui.Start();
         Environment.SetEnvironmentVariable("CALCIUM_SETUP_ORIGIN", origin);
         string script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/release.sh");
-        Server = Process.Start(new ProcessStartInfo("bash", $"\"{script}\" \"{Release}\" 2.1.0 {origin.Split(':')[2]}") { UseShellExecute = false });
+        Server = Process.Start(new ProcessStartInfo("bash", $"\"{script}\" \"{Release}\" 2.1.0 {port}") { UseShellExecute = false });
         string good = null;
         Wait(() => { try { good = new WebClient().DownloadString(origin + "/manifest.json"); return true; } catch (WebException) { return false; } });
         Good = good;
