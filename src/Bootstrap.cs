@@ -56,11 +56,11 @@ class Bootstrap : Form
                 // The percentage is clamped to the bar's 0–100 range before it is assigned.
                 label.Text = "Downloading Calcium AI " + version + "…\nThe latest app will install next."; bar.Style = ProgressBarStyle.Blocks; web.DownloadProgressChanged += (_, e) => { bar.Value = Math.Max(0, Math.Min(100, e.ProgressPercentage)); };
                 await web.DownloadFileTaskAsync(Origin + "/" + name, path);
-                label.Text = "Verifying the download…"; bool validSize = new FileInfo(path).Length == size; if (!validSize) throw new Exception("Download size mismatch. Please retry.");
+                label.Text = "Verifying the download…"; if (new FileInfo(path).Length != size) throw new Exception("Download size mismatch. Please retry.");
                 // BitConverter yields upper-case pairs joined by dashes. Removing the dashes and
                 // lowering the case makes the result comparable with the manifest hash.
-                using (var sha = SHA256.Create()) using (var stream = File.OpenRead(path)) { string actual = BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "").ToLowerInvariant(); bool validHash = actual == expectedHash; if (!validHash) throw new Exception("Download integrity check failed. Please retry."); }
-                var start = new ProcessStartInfo(path) { UseShellExecute = true }; Process.Start(start);
+                using (var sha = SHA256.Create()) using (var stream = File.OpenRead(path)) { string actual = BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "").ToLowerInvariant(); if (actual != expectedHash) throw new Exception("Download integrity check failed. Please retry."); }
+                Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
                 // working is cleared first, because otherwise the closing handler would cancel
                 // this Close.
                 working = false; Close();
